@@ -401,9 +401,9 @@ namespace SchoolEvidenceLauncher
                 appVersion = "1.1.0"
             }));
             request.ContentLength = outbound.Length;
-            using (Stream input = request.GetRequestStream()) input.Write(outbound, 0, outbound.Length);
             try
             {
+                using (Stream input = request.GetRequestStream()) input.Write(outbound, 0, outbound.Length);
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     return Json.Deserialize<RemoteActivationResponse>(reader.ReadToEnd());
