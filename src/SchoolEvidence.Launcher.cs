@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -117,7 +115,7 @@ namespace SchoolEvidenceLauncher
                 string status = client.DownloadString("http://127.0.0.1:41738/__license/status");
                 if (!html.Contains("activation-form") || !status.Contains("deviceId")) throw new InvalidOperationException("Offline commercial package validation failed.");
             }
-            System.Net.IPEndPoint endpoint = listener.LocalEndpoint as System.Net.IPEndPoint;
+            IPEndPoint endpoint = listener.LocalEndpoint as IPEndPoint;
             if (endpoint == null || !IPAddress.Loopback.Equals(endpoint.Address)) throw new InvalidOperationException("Launcher is not restricted to loopback.");
         }
 
