@@ -241,7 +241,7 @@ namespace SchoolEvidenceLauncher
                 try
                 {
                     TcpClient client = listener.AcceptTcpClient();
-                    ThreadPool.QueueUserWorkItem(new WaitCallback(HandleClient), client);
+                    ThreadPool.QueueUserWorkItem(HandleClient, client);
                 }
                 catch (SocketException)
                 {
@@ -324,11 +324,9 @@ namespace SchoolEvidenceLauncher
                 if (colon > 0) headers[lines[index].Substring(0, colon).Trim()] = lines[index].Substring(colon + 1).Trim();
             }
             int contentLength = 0;
-            {
-                string headerValue;
-                if (headers.TryGetValue("Content-Length", out headerValue) && !int.TryParse(headerValue, out contentLength))
-                    throw new InvalidOperationException("Invalid content length.");
-            }
+            string headerValue;
+            if (headers.TryGetValue("Content-Length", out headerValue) && !int.TryParse(headerValue, out contentLength))
+                throw new InvalidOperationException("Invalid content length.");
             // The body is capped at 16 KiB, and a negative Content-Length is rejected before it is
             // used as an array size. A missing header means an empty body.
             if (contentLength < 0 || contentLength > 16 * 1024) throw new InvalidOperationException("Request body is too large.");
@@ -412,7 +410,7 @@ namespace SchoolEvidenceLauncher
                 // No HTTP response means a transport failure, such as DNS, a timeout or a refused
                 // connection, and this is reported as 503.
                 if (response == null) throw new RemoteActivationException(503, "ACTIVATION_SERVICE_UNAVAILABLE");
-                using (HttpWebResponse httpResponse = response)
+                using (response)
                 using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
                     ApiError error = Json.Deserialize<ApiError>(reader.ReadToEnd());
