@@ -112,7 +112,7 @@ namespace SchoolEvidenceLauncher
             using (WebClient client = new WebClient())
             {
                 string html = client.DownloadString(AppUrl);
-                string status = client.DownloadString("http://127.0.0.1:41738/__license/status");
+                string status = client.DownloadString(AppUrl + "__license/status");
                 if (!html.Contains("activation-form") || !status.Contains("deviceId")) throw new InvalidOperationException("Offline commercial package validation failed.");
             }
             IPEndPoint endpoint = listener.LocalEndpoint as IPEndPoint;
@@ -533,13 +533,13 @@ namespace SchoolEvidenceLauncher
             {
                 string edge = FindEdge();
                 if (edge != null)
-                    Process.Start(new ProcessStartInfo(edge, "--app=\"http://127.0.0.1:41738/\" --start-maximized") { UseShellExecute = true });
+                    Process.Start(new ProcessStartInfo(edge, "--app=\"" + AppUrl + "\" --start-maximized") { UseShellExecute = true });
                 else
                     Process.Start(new ProcessStartInfo(AppUrl) { UseShellExecute = true });
             }
             catch (Exception exception)
             {
-                MessageBox.Show("تعذر فتح المتصفح. افتح يدويًا:\nhttp://127.0.0.1:41738/\n\n" + exception.Message, "تعذر فتح التطبيق", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show("تعذر فتح المتصفح. افتح يدويًا:\n" + AppUrl + "\n\n" + exception.Message, "تعذر فتح التطبيق", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
 
