@@ -105,10 +105,10 @@ namespace SchoolEvidenceLauncher
 
         private static void RunSelfTest()
         {
-            string outcome = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "self-test-error.txt");
+            string errorFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "self-test-error.txt");
             // A leftover error file from an earlier run is removed, so the file's presence
             // reflects only this run.
-            if (File.Exists(outcome)) File.Delete(outcome);
+            if (File.Exists(errorFile)) File.Delete(errorFile);
             using (WebClient client = new WebClient())
             {
                 string html = client.DownloadString(AppUrl);
@@ -399,7 +399,7 @@ namespace SchoolEvidenceLauncher
             request.ContentLength = outbound.Length;
             try
             {
-                using (Stream input = request.GetRequestStream()) input.Write(outbound, 0, outbound.Length);
+                using (Stream requestStream = request.GetRequestStream()) requestStream.Write(outbound, 0, outbound.Length);
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     return Json.Deserialize<RemoteActivationResponse>(reader.ReadToEnd());
