@@ -167,7 +167,7 @@ namespace SchoolEvidenceLauncher
             catch { return null; }
         }
 
-        private static void StoreLicense(String token)
+        private static void StoreLicense(string token)
         {
             // The token is verified before anything is written, so an invalid token never replaces
             // a working license file.
@@ -185,7 +185,7 @@ namespace SchoolEvidenceLauncher
             activeLicense = payload;
         }
 
-        private static LicensePayload VerifyLicenseToken(String token)
+        private static LicensePayload VerifyLicenseToken(string token)
         {
             // A token is exactly two base64url segments, "payload.signature". A null token becomes
             // empty and fails the count check.
@@ -209,13 +209,13 @@ namespace SchoolEvidenceLauncher
             return payload;
         }
 
-        private static byte[] Base64UrlDecode(String value)
+        private static byte[] Base64UrlDecode(string value)
         {
             string text = value.Replace('-', '+').Replace('_', '/');
             // Restores the padding stripped by base64url. For example, a 22-character value gets
             // (4 - 22 % 4) % 4 = 2 '=' characters. The outer % 4 keeps lengths that are already
             // multiples of 4 unpadded.
-            text += new String('=', (4 - text.Length % 4) % 4);
+            text += new string('=', (4 - text.Length % 4) % 4);
             return Convert.FromBase64String(text);
         }
 
@@ -343,7 +343,7 @@ namespace SchoolEvidenceLauncher
             return new HttpRequestData { RequestLine = lines[0], Body = Encoding.UTF8.GetString(bodyBytes) };
         }
 
-        private static void HandleActivation(Stream stream, String body)
+        private static void HandleActivation(Stream stream, string body)
         {
             try
             {
@@ -432,7 +432,7 @@ namespace SchoolEvidenceLauncher
             return new Uri(uri.ToString().TrimEnd('/') + "/v1/activate");
         }
 
-        private static void ServeFile(Stream stream, string method, string rawPath, String root, bool spaFallback)
+        private static void ServeFile(Stream stream, string method, string rawPath, string root, bool spaFallback)
         {
             // Decoding happens before the containment check below, so encoded "..%2F" segments are
             // caught too.
@@ -477,7 +477,7 @@ namespace SchoolEvidenceLauncher
         {
             public int StatusCode { get; private set; }
             public string Code { get; private set; }
-            public RemoteActivationException(int statusCode, String code) { StatusCode = statusCode; Code = code; }
+            public RemoteActivationException(int statusCode, string code) { StatusCode = statusCode; Code = code; }
         }
         private static readonly Dictionary<string, string> MimeTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -543,7 +543,7 @@ namespace SchoolEvidenceLauncher
             }
         }
 
-        private static String FindEdge()
+        private static string FindEdge()
         {
             string[] candidates = new[] {
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Microsoft", "Edge", "Application", "msedge.exe"),
