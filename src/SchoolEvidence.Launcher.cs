@@ -299,9 +299,9 @@ namespace SchoolEvidenceLauncher
         private static HttpRequestData ReadHttpRequest(Stream stream)
         {
             List<byte> headerBytes = new List<byte>();
-            int terminator = 0;
+            int matched = 0;
             byte[] marker = new byte[] { 13, 10, 13, 10 };
-            while (terminator < marker.Length)
+            while (matched < marker.Length)
             {
                 int value = stream.ReadByte();
                 if (value < 0) return null;
@@ -310,7 +310,7 @@ namespace SchoolEvidenceLauncher
                 // at 1 if the byte is CR, else 0. For example, CR LF CR CR LF CR LF still ends
                 // after the last LF, because the stray CR restarts the match at 1 instead of
                 // discarding it.
-                terminator = value == marker[terminator] ? terminator + 1 : value == marker[0] ? 1 : 0;
+                matched = value == marker[matched] ? matched + 1 : value == marker[0] ? 1 : 0;
                 // Caps the header block at 32768 bytes, so a client that never sends a blank line
                 // cannot grow the buffer without bound.
                 if (headerBytes.Count > 32768) throw new InvalidOperationException("Request headers are too large.");
